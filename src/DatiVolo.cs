@@ -116,6 +116,84 @@ public struct DatiConduzione
     public double MachCorrente;
 }
 
+/// <summary>
+/// Core packet. The field order is the order of the Aggiungi calls in
+/// MainWindow.RegistraDataDefinition: SimConnect fills the struct by position.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
+public struct DatiVolo
+{
+    /// <summary>In the pilot's altitude unit (feet or metres), as registered.</summary>
+    public double Altitudine;
+    public double Latitudine;
+    public double Longitudine;
+    public int SimOnGround;
+    public int Motore1Acceso;
+    public int Motore2Acceso;
+    public int Motore3Acceso;
+    public int Motore4Acceso;
+    public double VelocitaVerticale;
+    public double VelocitaAlSuolo;
+    public double VelocitaIndicata;
+    public int CarrelloEstratto;
+    public double FlapPercentualeSinistro;
+    public int LuceBeacon;
+    public int LuceAtterraggio;
+    public int LuceStrobo;
+    public int AvvisoOverspeed;
+    public int AvvisoStallo;
+    public double Direzione;
+    /// <summary>Gallons; the tanks below are in gallons too.</summary>
+    public double CarburanteTotale;
+    public double SerbatoioCentro;
+    public double SerbatoioCentro2;
+    public double SerbatoioCentro3;
+    public double SerbatoioPrincipaleSx;
+    public double SerbatoioPrincipaleDx;
+    public double SerbatoioAusiliarioSx;
+    public double SerbatoioAusiliarioDx;
+    public double SerbatoioEstremitaSx;
+    public double SerbatoioEstremitaDx;
+    public double SerbatoioEsterno1;
+    public double SerbatoioEsterno2;
+    /// <summary>In the pilot's weight unit (kg or lb), as registered.</summary>
+    public double CarburanteTotalePeso;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+    public string Titolo;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+    public string ModelloAtc;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+    public string TipoAtc;
+}
+
+/// <summary>
+/// Lever, left and right deflection, armed and available, in the order of
+/// MainWindow.RegistraDataDefinitionSpoiler. The lever is read as the profile encodes it.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
+public struct DatiSpoiler
+{
+    public double LevaSpoiler;
+    public double SpoilerSinistro;
+    public double SpoilerDestro;
+    public int SpoilerArmati;
+    public int SpoilerDisponibili;
+}
+
+/// <summary>
+/// AP1, AP2 and seatbelt sign as the profile names them. AutopilotaAttivo is a property, so the
+/// public field count stays equal to the three registered variables.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
+public struct DatiProfilo
+{
+    public int Autopilota1;
+    public int Autopilota2;
+    public int CintureSegnaleAcceso;
+
+    public readonly bool AutopilotaAttivo => Autopilota1 != 0 || Autopilota2 != 0;
+}
+
 public enum FaseVolo
 {
     Boarding,

@@ -1,7 +1,6 @@
 using Microsoft.FlightSimulator.SimConnect;
 using Quasavia.Models;
 using Quasavia.Services.AircraftProfiles;
-using System.Windows.Threading;
 
 namespace Quasavia;
 

@@ -625,7 +625,7 @@ public sealed class FlightDataRecorderService
                     };
                     touchdown = report;
 
-                    AggiungiEvento(TipoEventoVolo.ContattoSuolo, "true",
+                    AggiungiEvento(TipoEventoVolo.Touchdown, "true",
                         Inv($"Touchdown detected - Landing Rate: {report.LandingRateFpm:F0} FPM"),
                         eventiNuovi, dati.VelocitaVerticale);
 
@@ -1208,7 +1208,7 @@ public sealed class FlightDataRecorderService
         double? erroreInPiedi = dati.QnhReale is > 800 and < 1100
             ? Math.Abs(regolaggio - dati.QnhReale) * PiediPerMillibar
             : null;
-        var traccia = AggiornaViolazione(TipoEventoVolo.RegolaggioAltimetrico,
+        var traccia = AggiornaViolazione(TipoEventoVolo.AltimetroErrato,
             standardSbagliatoInQuota || pressioneSbagliataInQuota, erroreInPiedi ?? 0, adesso);
         if (traccia is null)
             return;
@@ -1216,7 +1216,7 @@ public sealed class FlightDataRecorderService
         var motivo = standardSbagliatoInQuota
             ? Inv($"standard (1013) below {QuotaSottoLaQualeStandardEsempreSbagliato:F0} ft AGL")
             : Inv($"QNH above FL{QuotaSopraLaQualeQnhEsempreSbagliato / 100:F0}");
-        ChiudiViolazione(TipoEventoVolo.RegolaggioAltimetrico, traccia,
+        ChiudiViolazione(TipoEventoVolo.AltimetroErrato, traccia,
             Inv($"Altimeter mis-set - {motivo} for {traccia.Durata.TotalSeconds:F0} s, up to {traccia.Picco:F0} ft of error"),
             eventiRaccolti, new Dictionary<string, object?>
             {
@@ -1244,7 +1244,7 @@ public sealed class FlightDataRecorderService
         double? errore = qnh is > 800 and < 1100
             ? Math.Abs(nuovo - qnh.Value) * PiediPerMillibar
             : null;
-        AggiungiEvento(TipoEventoVolo.Altimetro, standard ? "STD" : Inv($"{nuovo:F0}"),
+        AggiungiEvento(TipoEventoVolo.RegolaggioAltimetrico, standard ? "STD" : Inv($"{nuovo:F0}"),
             standard
                 ? Inv($"Altimeter set to standard (1013) at {_ultimoNucleo?.Altitudine ?? 0:F0} ft")
                 : Inv($"Altimeter set to {nuovo:F0} mb at {_ultimoNucleo?.Altitudine ?? 0:F0} ft"),
@@ -1428,13 +1428,13 @@ public sealed class FlightDataRecorderService
         // The violation value is how far below reserve the endurance is (30 − 25 = 5), so the peak
         // tracks the lowest endurance. 1353 turns it back into minutes.
         var oltreRiserva = autonomia is { } m ? RiservaFinaleMinuti - m : 0.0;
-        var traccia = AggiornaViolazione(TipoEventoVolo.BassaAutonomia, sottoRiserva, oltreRiserva, adesso);
+        var traccia = AggiornaViolazione(TipoEventoVolo.CarburanteRiserva, sottoRiserva, oltreRiserva, adesso);
         if (traccia is null)
             return;
 
         // Inverts the stored peak: a peak of 12 means 30 − 12 = 18 min at the worst point.
         var minimaAutonomia = RiservaFinaleMinuti - traccia.Picco;
-        ChiudiViolazione(TipoEventoVolo.BassaAutonomia, traccia,
+        ChiudiViolazione(TipoEventoVolo.CarburanteRiserva, traccia,
             Inv($"Below final reserve - down to {minimaAutonomia:F0} min of fuel (minimum {RiservaFinaleMinuti:F0})"),
             eventiRaccolti, new Dictionary<string, object?>
             {
@@ -1908,7 +1908,7 @@ public sealed class FlightDataRecorderService
         // reported as unstable.
         if (rateo < RateoContattoDistruttivoFpm)
         {
-            AggiungiEvento(TipoEventoVolo.AvvicinamentoInstabile, quota.ToString(),
+            AggiungiEvento(TipoEventoVolo.ApproccioNonStabilizzato, quota.ToString(),
                 Inv($"Unstable approach at {quota} ft AGL - descent rate {rateo:F0} fpm"),
                 eventiRaccolti, rateo,
                 new Dictionary<string, object?>

@@ -1,5 +1,4 @@
 using System.Windows;
-using Quasavia.Services.Backend;
 
 namespace Quasavia.Services;
 

@@ -55,7 +55,7 @@ namespace Quasavia.ViewModels
         /// </summary>
         public void AggiornaBooleana(bool acceso, string testoVero = "ON", string testoFalso = "OFF")
             => Aggiorna(acceso ? testoVero : testoFalso,
-                        acceso ? StatoSpia.Buono : StatoSpia.Neutro);
+                        acceso ? StatoSpia.Acceso : StatoSpia.Spento);
 
         /// <summary>
         /// Scorciatoia per gli allarmi di telemetria: rosso se attivo.
@@ -63,7 +63,7 @@ namespace Quasavia.ViewModels
         public void AggiornaAllarme(bool attivo, string testoVero = "SÌ",
                                     string testoFalso = "no")
             => Aggiorna(attivo ? testoVero : testoFalso,
-                        attivo ? StatoSpia.Cattivo : StatoSpia.Neutro);
+                        attivo ? StatoSpia.Allarme : StatoSpia.Spento);
     }
 
     /// <summary>

@@ -477,13 +477,13 @@ public partial class ImpostazioniWindow : Window
         prefs.RicordaPosizioneFinestra = ChkRicordaFinestra.IsChecked == true;
         prefs.VistaIniziale = Enum.TryParse<VistaIniziale>(TagSelezionato(ComboVistaIniziale), out var vista)
             ? vista
-            : VistaIniziale.Prenotazione;
+            : VistaIniziale.Dashboard;
         prefs.AvvisiAtcAttivi = ChkAvvisiAtc.IsChecked == true;
-        prefs.ReteAtc = Enum.TryParse<ReteAtc>(TagSelezionato(ComboReteAtc), out var rete) ? rete : ReteAtc.Entrambe;
+        prefs.ReteAtc = Enum.TryParse<ReteAtc>(TagSelezionato(ComboReteAtc), out var rete) ? rete : ReteAtc.Vatsim;
         prefs.MinutiPreavvisoAtc = (int)Math.Round(SliderMinutiPreavviso.Value);
         prefs.ModalitaTerminali = Enum.TryParse<ModalitaTerminaliAtc>(TagSelezionato(ComboTerminali), out var terminali)
             ? terminali
-            : ModalitaTerminaliAtc.SoloPartenzaEArrivo;
+            : ModalitaTerminaliAtc.InAvvicinamento;
         prefs.TettoAvvicinamentiFl = (int)Math.Round(SliderTettoAvvicinamenti.Value);
         prefs.PromemoriaStatoAttivo = ChkPromemoriaStato.IsChecked == true;
         prefs.PromemoriaIntervalloMinuti = (int)Math.Round(SliderIntervalloPromemoria.Value);

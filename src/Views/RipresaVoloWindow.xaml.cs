@@ -70,9 +70,9 @@ namespace Quasavia.Views
             if (volo.Volo.VoloChiuso)
                 return "Flight closed – PIREP ready to send";
 
-            // Standby means the aircraft has not moved, so the OOOI phase adds nothing and is
+            // PreFlight means the aircraft has not moved, so the OOOI phase adds nothing and is
             // omitted.
-            if (volo.Oooi.Fase != PhaseOOOI.Standby)
+            if (volo.Oooi.Fase != FlightPhase.PreFlight)
                 return $"{volo.Volo.Fase} (OOOI: {volo.Oooi.Fase})";
 
             return volo.Volo.Fase.ToString();

@@ -131,7 +131,7 @@ public partial class StoricoView : UserControl
         {
             avviso = volo.Spiegazione;
         }
-        else if (volo.GiaInviato)
+        else if (volo.InviatoUtc is not null)
         {
             avviso = $"This flight was already sent on {volo.InviatoUtc:dd MMM yyyy HH:mm}Z. "
                    + "Sending it again is safe - the site recognises the session id - but it is rarely what you want.";
@@ -159,7 +159,7 @@ public partial class StoricoView : UserControl
         if (volo.Esito == EsitoVerificaVolo.FuoriRegistro)
             messaggio += "\n\nWARNING: the signature is valid but this PC's ledger does not list this flight. "
                        + "Send it only if you recognise it as your own.";
-        if (volo.GiaInviato)
+        if (volo.InviatoUtc is not null)
             messaggio += $"\n\nWARNING: it was already sent on {volo.InviatoUtc:dd MMM yyyy HH:mm}Z.";
 
         // No is the default answer, so pressing Enter never sends.

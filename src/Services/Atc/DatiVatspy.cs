@@ -237,9 +237,9 @@ namespace Quasavia.Services.Atc
         {
             foreach (var elemento in anelli.EnumerateArray())
             {
-                var punti = new List<(double Lat, double Lon)>();
+                var punti = new List<(double Lon, double Lat)>();
                 foreach (var punto in elemento.EnumerateArray())
-                    punti.Add((punto[1].GetDouble(), punto[0].GetDouble()));
+                    punti.Add((punto[0].GetDouble(), punto[1].GetDouble()));
                 // Rings with fewer than 3 points cannot enclose an area and are dropped.
                 if (punti.Count >= 3) destinazione.Add(new Poligono(punti));
                 return;   // ci interessa solo l'anello esterno (il primo)

@@ -1,5 +1,4 @@
 using Quasavia.Models;
-using Quasavia.Services.Backend;
 
 namespace Quasavia.Services.Atc;
 

@@ -51,21 +51,20 @@ namespace Quasavia.Services.Notifiche;
             if (totale < 1) return new ProgressoVolo(null, null, null, null);
 
             // Ground phases are fixed, not taken from position. Landed or braking means 0 NM left,
-            // and taxi or cancelled means the whole route is left.
-            double rimanente = stato.Fase is FaseVolo.Atterrato or FaseVolo.InStaccata
+            // and boarding or taxi-out means the whole route is left.
+            double rimanente = stato.Fase is FaseVolo.Landing or FaseVolo.TaxiIn or FaseVolo.Arrived
                 ? 0
-                : stato.Fase is FaseVolo.Cancellato or FaseVolo.InRullaggio
+                : stato.Fase is FaseVolo.Boarding or FaseVolo.TaxiOut
                     ? totale
                     : RimanenteLungoRotta(rotta, daQuiAllaFine, stato.Lat, stato.Lon);
 
             // The clamp keeps the fraction within 0..1.
             double frazione = Math.Clamp(1 - (rimanente / totale), 0, 1);
 
-            // An ETA is given only in climb, cruise or descent and above 80 kt. Below that speed
+            // An ETA is given only in flight and above 80 kt. Below that speed
             // the division would give unrealistic times. Remaining NM divided by knots gives
             // hours, so 240 NM at 480 kt adds 0.5 h.
-            DateTime? eta = stato.VelocitaSuoloKt is > 80 && stato.Fase is FaseVolo.InSalita
-                or FaseVolo.InCrociera or FaseVolo.InDiscesa
+            DateTime? eta = stato.VelocitaSuoloKt is > 80 && stato.Fase is FaseVolo.InFlight
                 ? stato.IstanteUtc.AddHours(rimanente / stato.VelocitaSuoloKt)
                 : null;
 

@@ -1,0 +1,129 @@
+// Stand-in for the simulator's managed SimConnect assembly, not the SDK itself: it connects to no
+// simulator. The constructor succeeds, every call is kept in Chiamate where a test can read it, and
+// nothing is ever received unless a test raises it. Only the members Quasavia calls are here.
+namespace Microsoft.FlightSimulator.SimConnect;
+
+public enum SIMCONNECT_DATATYPE
+{
+    INT32 = 0,
+    FLOAT32 = 1,
+    FLOAT64 = 2,
+    STRING256 = 3
+}
+
+public enum SIMCONNECT_PERIOD
+{
+    ONCE = 0,
+    SIM_FRAME = 1
+}
+
+public enum SIMCONNECT_DATA_REQUEST_FLAG
+{
+    DEFAULT = 0,
+    CHANGED = 1
+}
+
+public enum SIMCONNECT_EXCEPTION
+{
+    NONE = 0
+}
+
+public class SIMCONNECT_RECV
+{
+}
+
+public class SIMCONNECT_RECV_OPEN : SIMCONNECT_RECV
+{
+    public string szApplicationName = string.Empty;
+}
+
+public class SIMCONNECT_RECV_EXCEPTION : SIMCONNECT_RECV
+{
+    public uint dwException;
+    public uint dwSendID;
+}
+
+public class SIMCONNECT_RECV_SIMOBJECT_DATA : SIMCONNECT_RECV
+{
+    public uint dwRequestID;
+    public uint dwDefineCount;
+    public object[] dwData = [];
+}
+
+public class SIMCONNECT_RECV_CLIENT_DATA : SIMCONNECT_RECV_SIMOBJECT_DATA
+{
+}
+
+public class SIMCONNECT_RECV_EVENT : SIMCONNECT_RECV
+{
+    public uint uEventID;
+    public uint dwData;
+}
+
+/// <summary>One call made on the stand-in, with its arguments in order.</summary>
+public sealed record ChiamataSimConnect(string Metodo, object?[] Argomenti);
+
+public sealed class SimConnect : IDisposable
+{
+    public const uint SIMCONNECT_OBJECT_ID_USER = 0;
+    public const uint SIMCONNECT_UNUSED = 4294967295;
+
+    public delegate void RecvOpenEventHandler(SimConnect sender, SIMCONNECT_RECV_OPEN data);
+    public delegate void RecvQuitEventHandler(SimConnect sender, SIMCONNECT_RECV data);
+    public delegate void RecvExceptionEventHandler(SimConnect sender, SIMCONNECT_RECV_EXCEPTION data);
+    public delegate void RecvSimobjectDataEventHandler(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data);
+    public delegate void RecvEventEventHandler(SimConnect sender, SIMCONNECT_RECV_EVENT data);
+    public delegate void RecvClientDataEventHandler(SimConnect sender, SIMCONNECT_RECV_CLIENT_DATA data);
+
+    private uint _ultimoIdInvio;
+
+    public SimConnect(string szName, nint hWnd, uint UserEventWin32, WaitHandle? hEventHandle, uint ConfigIndex)
+    {
+        Registra(nameof(SimConnect), szName);
+    }
+
+    public event RecvOpenEventHandler? OnRecvOpen;
+    public event RecvQuitEventHandler? OnRecvQuit;
+    public event RecvExceptionEventHandler? OnRecvException;
+    public event RecvSimobjectDataEventHandler? OnRecvSimobjectData;
+    public event RecvEventEventHandler? OnRecvEvent;
+    public event RecvClientDataEventHandler? OnRecvClientData;
+
+    /// <summary>Every call made so far, oldest first.</summary>
+    public List<ChiamataSimConnect> Chiamate { get; } = [];
+
+    public bool Rilasciato { get; private set; }
+
+    /// <summary>Nothing is queued without a simulator, so there is nothing to dispatch.</summary>
+    public void ReceiveMessage() => Registra(nameof(ReceiveMessage));
+
+    public void AddToDataDefinition(Enum DefineID, string DatumName, string? UnitsName, SIMCONNECT_DATATYPE DatumType, float fEpsilon, uint DatumID)
+        => Registra(nameof(AddToDataDefinition), DefineID, DatumName, UnitsName, DatumType, fEpsilon, DatumID);
+
+    public void RegisterDataDefineStruct<T>(Enum dwID) => Registra(nameof(RegisterDataDefineStruct), dwID, typeof(T));
+
+    public void RequestDataOnSimObject(Enum RequestID, Enum DefineID, uint ObjectID, SIMCONNECT_PERIOD Period,
+        SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, uint limit)
+        => Registra(nameof(RequestDataOnSimObject), RequestID, DefineID, ObjectID, Period, Flags, origin, interval, limit);
+
+    /// <summary>Each call is a packet, numbered from 1 like the simulator numbers them.</summary>
+    public uint GetLastSentPacketID() => _ultimoIdInvio;
+
+    public void SubscribeToSystemEvent(Enum EventID, string SystemEventName)
+        => Registra(nameof(SubscribeToSystemEvent), EventID, SystemEventName);
+
+    public void Dispose()
+    {
+        Registra(nameof(Dispose));
+        Rilasciato = true;
+    }
+
+    /// <summary>Raises OnRecvClientData as the simulator would when a client-data area changes.</summary>
+    public void RiceviDatiClient(SIMCONNECT_RECV_CLIENT_DATA data) => OnRecvClientData?.Invoke(this, data);
+
+    private void Registra(string metodo, params object?[] argomenti)
+    {
+        _ultimoIdInvio++;
+        Chiamate.Add(new ChiamataSimConnect(metodo, argomenti));
+    }
+}
