@@ -98,3 +98,16 @@ public sealed class ActiveFlightPlan
             : UnitaPeso.Lbs;
     }
 }
+
+/// <summary>A waypoint of the booked route, as the live map and the progress estimate read it.</summary>
+public sealed class NavlogWaypoint
+{
+    [JsonPropertyName("ident")]
+    public string Ident { get; set; } = string.Empty;
+
+    [JsonPropertyName("lat")]
+    public double Lat { get; set; }
+
+    [JsonPropertyName("lon")]
+    public double Lon { get; set; }
+}

@@ -89,3 +89,18 @@ public sealed class BrandingUnits
     [JsonIgnore]
     public bool PilotaPuoSovrascrivere => AllowPilotOverride != false;
 }
+
+public sealed class BrandingCompany
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("short_name")]
+    public string? ShortName { get; set; }
+
+    [JsonPropertyName("icao")]
+    public string? Icao { get; set; }
+
+    [JsonPropertyName("iata")]
+    public string? Iata { get; set; }
+}

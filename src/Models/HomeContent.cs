@@ -30,3 +30,34 @@ public sealed class HomeContent
     [JsonPropertyName("news")]
     public List<HomeNews> News { get; set; } = new();
 }
+
+public sealed class HomeCompany
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("logo")]
+    public string? Logo { get; set; }
+}
+
+/// <summary>The company's welcome page: a title and plain text.</summary>
+public sealed class HomePage
+{
+    [JsonPropertyName("title")]
+    public string? Title { get; set; }
+
+    [JsonPropertyName("body")]
+    public string? Body { get; set; }
+}
+
+public sealed class HomeNews
+{
+    [JsonPropertyName("title")]
+    public string? Title { get; set; }
+
+    [JsonPropertyName("date")]
+    public DateTime? Date { get; set; }
+
+    [JsonPropertyName("body")]
+    public string? Body { get; set; }
+}

@@ -13,16 +13,23 @@ namespace Quasavia.Services;
 /// </summary>
 public sealed class AcarsApiClient
 {
-    private const string BaseUrl = "https://va-backend.example";
-    private const string UrlLogin = $"{BaseUrl}/wp-json/va-system/v1/login";
-    private const string UrlLiveTracking = $"{BaseUrl}/wp-json/va-system/v1/live";
-    private const string UrlPirep = $"{BaseUrl}/wp-json/va-system/v1/pirep";
-    private const string UrlActiveFlight = $"{BaseUrl}/wp-json/va-system/v1/dispatch/active-flight";
-    private const string UrlRules = $"{BaseUrl}/wp-json/va-system/v1/rules";
-    private const string UrlHome = $"{BaseUrl}/wp-json/va-system/v1/home";
-    private const string UrlBranding = $"{BaseUrl}/wp-json/va-system/v1/branding";
-    private const string UrlMessaggiCompagnia = $"{BaseUrl}/wp-json/va-system/v1/company-messages";
-    private const string UrlConfermaMessaggi = $"{BaseUrl}/wp-json/va-system/v1/company-messages/ack";
+    /// <summary>
+    /// The airline's backend; QUASAVIA_API_URL, when set, points the client at another one (the
+    /// replacement in stubs/Backend, for instance).
+    /// </summary>
+    private static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("QUASAVIA_API_URL")?.TrimEnd('/') is { Length: > 0 } indirizzo
+            ? indirizzo
+            : "https://va-backend.example";
+    private static readonly string UrlLogin = $"{BaseUrl}/wp-json/va-system/v1/login";
+    private static readonly string UrlLiveTracking = $"{BaseUrl}/wp-json/va-system/v1/live";
+    private static readonly string UrlPirep = $"{BaseUrl}/wp-json/va-system/v1/pirep";
+    private static readonly string UrlActiveFlight = $"{BaseUrl}/wp-json/va-system/v1/dispatch/active-flight";
+    private static readonly string UrlRules = $"{BaseUrl}/wp-json/va-system/v1/rules";
+    private static readonly string UrlHome = $"{BaseUrl}/wp-json/va-system/v1/home";
+    private static readonly string UrlBranding = $"{BaseUrl}/wp-json/va-system/v1/branding";
+    private static readonly string UrlMessaggiCompagnia = $"{BaseUrl}/wp-json/va-system/v1/company-messages";
+    private static readonly string UrlConfermaMessaggi = $"{BaseUrl}/wp-json/va-system/v1/company-messages/ack";
 
     /// <summary>
     /// A single shared HttpClient for every call; the 15-second timeout applies to every request,

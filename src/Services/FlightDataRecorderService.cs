@@ -981,7 +981,7 @@ public sealed class FlightDataRecorderService
                 eventiRaccolti);
         }
 
-        var nelLimiteBasso = !aTerra && dati.Altitudine < QuotaLimiteVelocita
+        var nelLimiteBasso = !aTerra && QuotaInPiedi(dati.Altitudine) < QuotaLimiteVelocita
             && dati.VelocitaIndicata > LimiteVelocitaSotto10000;
         var limite10000 = AggiornaViolazione(TipoEventoVolo.LimiteVelocitaSotto10000, nelLimiteBasso, dati.VelocitaIndicata, adesso);
         if (limite10000 is not null)
@@ -1203,7 +1203,7 @@ public sealed class FlightDataRecorderService
         var standardSbagliatoInQuota = volo.SimOnGround == 0 && _regolaggioVistoCambiare && standard
                                        && radioquota is > 0 and < QuotaSottoLaQualeStandardEsempreSbagliato;
         var pressioneSbagliataInQuota = volo.SimOnGround == 0 && _regolaggioVistoCambiare && !standard
-                                        && volo.Altitudine > QuotaSopraLaQualeQnhEsempreSbagliato;
+                                        && QuotaInPiedi(volo.Altitudine) > QuotaSopraLaQualeQnhEsempreSbagliato;
         // Error in feet at about 27 ft per mb: set 1013 with real QNH 1003 gives 10 × 27 = 270 ft.
         double? erroreInPiedi = dati.QnhReale is > 800 and < 1100
             ? Math.Abs(regolaggio - dati.QnhReale) * PiediPerMillibar
@@ -1246,8 +1246,8 @@ public sealed class FlightDataRecorderService
             : null;
         AggiungiEvento(TipoEventoVolo.RegolaggioAltimetrico, standard ? "STD" : Inv($"{nuovo:F0}"),
             standard
-                ? Inv($"Altimeter set to standard (1013) at {_ultimoNucleo?.Altitudine ?? 0:F0} ft")
-                : Inv($"Altimeter set to {nuovo:F0} mb at {_ultimoNucleo?.Altitudine ?? 0:F0} ft"),
+                ? Inv($"Altimeter set to standard (1013) at {QuotaInPiedi(_ultimoNucleo?.Altitudine ?? 0):F0} ft")
+                : Inv($"Altimeter set to {nuovo:F0} mb at {QuotaInPiedi(_ultimoNucleo?.Altitudine ?? 0):F0} ft"),
             eventiRaccolti,
             valoreNumerico: Arrotonda(nuovo, 2),
             dati: new Dictionary<string, object?>
@@ -1306,13 +1306,13 @@ public sealed class FlightDataRecorderService
 
         // The selected altitude is captured only once the aircraft is within 200 ft of it. Before
         // capture, climbing or descending through it is never a bust.
-        if (Math.Abs(volo.Altitudine - selezionata) < TolleranzaCatturaQuota)
+        if (Math.Abs(QuotaInPiedi(volo.Altitudine) - selezionata) < TolleranzaCatturaQuota)
             _quotaCatturata = selezionata;
 
         if (_quotaCatturata is not { } quota)
             return;
 
-        var scostamento = volo.Altitudine - quota;
+        var scostamento = QuotaInPiedi(volo.Altitudine) - quota;
         // A bust is more than 300 ft away after capture. The signed deviation keeps the direction,
         // and the peak is the largest absolute value.
         var traccia = AggiornaViolazione(TipoEventoVolo.SforamentoQuota,
