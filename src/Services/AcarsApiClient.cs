@@ -17,7 +17,7 @@ public sealed class AcarsApiClient
     /// The airline's backend; QUASAVIA_API_URL, when set, points the client at another one (the
     /// replacement in stubs/Backend, for instance).
     /// </summary>
-    private static readonly string BaseUrl =
+    internal static readonly string BaseUrl =
         Environment.GetEnvironmentVariable("QUASAVIA_API_URL")?.TrimEnd('/') is { Length: > 0 } indirizzo
             ? indirizzo
             : "https://va-backend.example";
