@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         };
 
         _viewModel.VoloConcluso += (_, _) =>
-            _viewModel.ArchiviaVoloConcluso(_flightStateManager, _recorderService, "flight_closed");
+            _viewModel.ArchiviaVoloConcluso(_flightStateManager, _recorderService, MomentoArchiviazione.VoloChiuso);
 
         // Must run in the constructor: WindowStartupLocation and the size only take effect before
         // the window is first shown.
@@ -1736,7 +1736,7 @@ public partial class MainWindow : Window
             ValutaInvioLivePerVirata(dati);
             _monitorAtc.AggiornaPosizione(dati.Latitudine, dati.Longitudine, dati.VelocitaAlSuolo,
                 QuotaInPiedi(dati.Altitudine), dati.VelocitaVerticale, dati.SimOnGround != 0);
-            _vistaLiveMap.UpdateMapPosition(dati.Latitudine, dati.Longitudine, dati.Direzione, dati.Altitudine);
+            _vistaLiveMap.UpdateMapPosition(dati.Latitudine, dati.Longitudine, dati.Direzione, QuotaInPiedi(dati.Altitudine));
             _recorderService.AggiornaNucleo(dati);
             var autonomia = _recorderService.Autonomia;
             _viewModel.AggiornaAutonomiaDebug(autonomia.Item1, autonomia.Item2);

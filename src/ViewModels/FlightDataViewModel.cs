@@ -138,7 +138,13 @@ public sealed class FlightDataViewModel : ViewModelBase
 
     // === Live values (the dashboard) ===
 
-    public DatiVolo? UltimiDati { get => _ultimiDati; private set { _ultimiDati = value; OnPropertyChanged(); } }
+    /// <summary>Latest core values; altitude and fuel in the pilot's units, as registered.</summary>
+    public double Altitudine => _ultimiDati?.Altitudine ?? 0;
+    public double VelocitaIndicata => _ultimiDati?.VelocitaIndicata ?? 0;
+    public double VelocitaAlSuolo => _ultimiDati?.VelocitaAlSuolo ?? 0;
+    public double VelocitaVerticale => _ultimiDati?.VelocitaVerticale ?? 0;
+    public double Direzione => _ultimiDati?.Direzione ?? 0;
+    public double Carburante => _ultimiDati?.CarburanteTotalePeso ?? 0;
     public string EtichettaAltitudine => SessionManager.Istanza.Preferenze.EtichettaAltitudine;
     public string EtichettaPeso => SessionManager.Istanza.Preferenze.EtichettaPeso;
 
@@ -241,8 +247,11 @@ public sealed class FlightDataViewModel : ViewModelBase
     {
         ContaPacchetto(GruppoSimConnect.Core);
         var senzaPiano = string.IsNullOrWhiteSpace(PianoVolo?.AircraftType) && dati.ModelloAtc != _ultimiDati?.ModelloAtc;
-        UltimiDati = dati;
+        _ultimiDati = dati;
         if (senzaPiano) OnPropertyChanged(nameof(TipoIcaoCorrente));
+        foreach (var valore in new[] { nameof(Altitudine), nameof(VelocitaIndicata), nameof(VelocitaAlSuolo),
+                     nameof(VelocitaVerticale), nameof(Direzione), nameof(Carburante) })
+            OnPropertyChanged(valore);
         AvanzaFase(dati);
         Spia("LIGHT BEACON").AggiornaBooleana(dati.LuceBeacon != 0);
         Spia("LIGHT LANDING").AggiornaBooleana(dati.LuceAtterraggio != 0);

@@ -23,6 +23,25 @@ public enum SIMCONNECT_DATA_REQUEST_FLAG
     CHANGED = 1
 }
 
+public enum SIMCONNECT_CLIENT_DATA_PERIOD
+{
+    NEVER = 0,
+    ONCE = 1,
+    VISUAL_FRAME = 2,
+    ON_SET = 3
+}
+
+public enum SIMCONNECT_CLIENT_DATA_REQUEST_FLAG
+{
+    DEFAULT = 0,
+    CHANGED = 1
+}
+
+public enum SIMCONNECT_CLIENT_DATA_SET_FLAG
+{
+    DEFAULT = 0
+}
+
 public enum SIMCONNECT_EXCEPTION
 {
     NONE = 0
@@ -112,14 +131,28 @@ public sealed class SimConnect : IDisposable
     public void SubscribeToSystemEvent(Enum EventID, string SystemEventName)
         => Registra(nameof(SubscribeToSystemEvent), EventID, SystemEventName);
 
+    public void MapClientDataNameToID(string szClientDataName, Enum ClientDataID)
+        => Registra(nameof(MapClientDataNameToID), szClientDataName, ClientDataID);
+
+    public void AddToClientDataDefinition(Enum DefineID, uint dwOffset, uint dwSizeOrType, float fEpsilon, uint DatumID)
+        => Registra(nameof(AddToClientDataDefinition), DefineID, dwOffset, dwSizeOrType, fEpsilon, DatumID);
+
+    public void RegisterStruct<RECV, T>(Enum dwID) where RECV : SIMCONNECT_RECV
+        => Registra(nameof(RegisterStruct), dwID, typeof(RECV), typeof(T));
+
+    public void RequestClientData(Enum ClientDataID, Enum RequestID, Enum DefineID, SIMCONNECT_CLIENT_DATA_PERIOD Period,
+        SIMCONNECT_CLIENT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, uint limit)
+        => Registra(nameof(RequestClientData), ClientDataID, RequestID, DefineID, Period, Flags, origin, interval, limit);
+
+    /// <summary>The data set (a struct) is kept as passed, so a test reads what would reach the simulator.</summary>
+    public void SetClientData(Enum ClientDataID, Enum DefineID, SIMCONNECT_CLIENT_DATA_SET_FLAG Flags, uint dwReserved, object pDataSet)
+        => Registra(nameof(SetClientData), ClientDataID, DefineID, Flags, dwReserved, pDataSet);
+
     public void Dispose()
     {
         Registra(nameof(Dispose));
         Rilasciato = true;
     }
-
-    /// <summary>Raises OnRecvClientData as the simulator would when a client-data area changes.</summary>
-    public void RiceviDatiClient(SIMCONNECT_RECV_CLIENT_DATA data) => OnRecvClientData?.Invoke(this, data);
 
     private void Registra(string metodo, params object?[] argomenti)
     {
