@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Quasavia.Models;
 using Quasavia.Services;
 using Quasavia.ViewModels;
@@ -57,7 +58,7 @@ public sealed class ArchivioTests
         File.WriteAllText(volo.Percorso, testo.Replace("\"QSV123\"", "\"QSV124\""));
         Assert.Equal(EsitoVerificaVolo.FirmaNonValida, Elencato().Esito);
 
-        File.WriteAllText(volo.Percorso, testo.Replace($"\"signature\": \"{volo.Archivio.Firma}\"", "\"signature\": null"));
+        File.WriteAllText(volo.Percorso, Regex.Replace(testo, "\"signature\": \"[^\"]*\"", "\"signature\": null"));
         Assert.Equal(EsitoVerificaVolo.NonFirmato, Elencato().Esito);
 
         File.WriteAllText(volo.Percorso, testo);

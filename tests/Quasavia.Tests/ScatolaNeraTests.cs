@@ -8,6 +8,7 @@ namespace Quasavia.Tests;
 /// J6 and J7: the black box and the OOOI phases fed packet by packet, as MainWindow feeds them
 /// (core and OOOI packets to the recorder, the snapshot of both to the phase manager).
 /// </summary>
+[Collection("Sessione")]
 public sealed class ScatolaNeraTests
 {
     private readonly FlightDataRecorderService _recorder = new();
