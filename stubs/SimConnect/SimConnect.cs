@@ -101,12 +101,15 @@ public sealed class SimConnect : IDisposable
         Registra(nameof(SimConnect), szName);
     }
 
+    // Nothing is ever received without a simulator, so these are subscribed to but never raised.
+#pragma warning disable CS0067
     public event RecvOpenEventHandler? OnRecvOpen;
     public event RecvQuitEventHandler? OnRecvQuit;
     public event RecvExceptionEventHandler? OnRecvException;
     public event RecvSimobjectDataEventHandler? OnRecvSimobjectData;
     public event RecvEventEventHandler? OnRecvEvent;
     public event RecvClientDataEventHandler? OnRecvClientData;
+#pragma warning restore CS0067
 
     /// <summary>Every call made so far, oldest first.</summary>
     public List<ChiamataSimConnect> Chiamate { get; } = [];

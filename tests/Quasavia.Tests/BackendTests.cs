@@ -55,7 +55,7 @@ public sealed class BackendTests
     {
         await Supporto.AccediAsync(_api, "mrossi", "volare");
         var archivio = new ArchivioRegolamento(_api);
-        await archivio.AggiornaSeNecessarioAsync(null, "A320");
+        await archivio.AggiornaSeNecessarioAsync(null!, "A320");
         Assert.Equal("r1", archivio.Versione);
         Assert.Equal(135, archivio.RiferimentoPer("A320")!.Vref);
 
