@@ -117,4 +117,25 @@ public sealed class BackendTests
         var (_, dopo) = await _api.GetMessaggiCompagniaAsync();
         Assert.DoesNotContain(dopo!.Messaggi, m => m.Id == "m1");
     }
+
+    /// <summary>J3: home downloaded and cached, read back at the next start, not asked again when current.</summary>
+    [Fact]
+    public async Task LaHomeScaricataRestaInCacheENonSiRichiedeSeAggiornata()
+    {
+        var home = new ArchivioHome(_api);
+        var cambi = 0;
+        home.ContenutoCambiato += () => cambi++;
+        await home.AggiornaSeNecessarioAsync(null, true);
+        Assert.Equal((1, "Quasavia Virtual", 2), (cambi, home.Contenuto!.Company!.Name, home.Contenuto.News.Count));
+        Assert.NotNull(home.ScaricatoUtc);
+
+        var riavvio = new ArchivioHome(_api);
+        Assert.Equal(("h1", null), (riavvio.Contenuto!.Version, riavvio.ScaricatoUtc));
+        await riavvio.AggiornaSeNecessarioAsync(null, true);
+        Assert.Null(riavvio.ScaricatoUtc);
+
+        var branding = new ArchivioBranding(_api);
+        await branding.AggiornaSeNecessarioAsync(null, true);
+        Assert.Equal(("QSV", "#1565C0"), (branding.Contenuto!.Company!.Icao, branding.Contenuto.Colors!.Primary));
+    }
 }

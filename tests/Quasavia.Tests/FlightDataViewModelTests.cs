@@ -109,4 +109,25 @@ public sealed class FlightDataViewModelTests
         Assert.Equal(80, _vm.Punteggio.Punti);
         Assert.Single(notifiche, n => n == nameof(FlightDataViewModel.Punteggio));
     }
+
+    /// <summary>J18: the debug view's groups count their packets and the indicators take their colour state.</summary>
+    [Fact]
+    public void IGruppiContanoIPacchettiELeSpieSiColorano()
+    {
+        _vm.SegnalaGruppoRegistrato(FlightDataViewModel.GruppoSimConnect.Core);
+        _vm.SegnalaGruppoRegistrato(FlightDataViewModel.GruppoSimConnect.Core);
+        _vm.AggiornaDaDatiVolo(Dati(true, 0) with { LuceBeacon = 1, AvvisoStallo = 1 });
+        _vm.AggiornaDaDatiVolo(Dati(true, 0));
+
+        var gruppo = Assert.Single(_vm.GruppiSimConnect);
+        Assert.Equal(("Core", "registered, 2 packets"), (gruppo.Nome, gruppo.Valore));
+        Assert.Equal(StatoSpia.Spento, _vm.Spie.Single(s => s.Etichetta == "LIGHT BEACON").Stato);
+        _vm.AggiornaDaDatiVolo(Dati(true, 0) with { LuceBeacon = 1, AvvisoStallo = 1 });
+        Assert.Equal((StatoSpia.Acceso, "ON"), (_vm.Spie.Single(s => s.Etichetta == "LIGHT BEACON").Stato, _vm.Spie.Single(s => s.Etichetta == "LIGHT BEACON").Valore));
+        Assert.Equal(StatoSpia.Allarme, _vm.Spie.Single(s => s.Etichetta == "STALL").Stato);
+
+        _vm.TransponderCodiceGiaDecimale = false;
+        _vm.AggiornaDaDatiProfiloTransponder(new DatiProfiloTransponder { CodiceTransponder = 0x7000 });
+        Assert.Equal("7000", _vm.VariabiliDebug.Single(v => v.Nome == "SQUAWK").Valore);
+    }
 }

@@ -95,4 +95,33 @@ public sealed class ScatolaNeraTests
         // The BCD reading 0x1200 is squawk 1200.
         Assert.Equal("1200", recorder.EventLog.Last(e => e.TipoEvento == TipoEventoVolo.Transponder).Valore);
     }
+
+    /// <summary>
+    /// Altitude arrives in the pilot's unit: 3500 m is above 10,000 ft, so 300 kt there is no
+    /// violation, while at 2500 m (8,200 ft) it is.
+    /// </summary>
+    [Fact]
+    public async Task IlLimiteDi250NodiSottoFL100ValeInPiediAncheConIMetri()
+    {
+        ArchivioPreferenze.Salva(new PreferenzeLocali { UnitaAltitudine = "meters" });
+        SessionManager.Istanza.RicalcolaPreferenze();
+        try
+        {
+            foreach (var quota in new[] { 3500.0, 2500.0 })
+            {
+                var volo = new DatiVolo { Altitudine = quota, VelocitaIndicata = 300, Motore1Acceso = 1 };
+                _recorder.AggiornaNucleo(volo);
+                await Task.Delay(TimeSpan.FromMilliseconds(1200));
+                _recorder.AggiornaNucleo(volo);
+                _recorder.AggiornaNucleo(volo with { VelocitaIndicata = 240 });
+            }
+            var evento = Assert.Single(_recorder.EventLog, e => e.TipoEvento == TipoEventoVolo.LimiteVelocitaSotto10000);
+            Assert.Equal(2500, evento.Contesto!.Alt);
+        }
+        finally
+        {
+            ArchivioPreferenze.Salva(new PreferenzeLocali());
+            SessionManager.Istanza.RicalcolaPreferenze();
+        }
+    }
 }
