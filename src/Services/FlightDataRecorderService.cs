@@ -449,19 +449,7 @@ public sealed class FlightDataRecorderService
                 Eventi = _eventLog.ToList(),
                 Telemetria = _telemetryLog.ToList(),
                 Cancelli = _cancelliAvvicinamento.ToList(),
-                Profili = _profiliAvvicinamento
-                    .Select(p => new ApproachProfile
-                    {
-                        Indice = p.Indice,
-                        InizioUtc = p.InizioUtc,
-                        FineUtc = p.FineUtc,
-                        Esito = p.Esito,
-                        AglIniziale = p.AglIniziale,
-                        TouchdownUtc = p.TouchdownUtc,
-                        Troncato = p.Troncato,
-                        Campioni = p.Campioni.ToList()
-                    })
-                    .ToList(),
+                Profili = _profiliAvvicinamento.Select(p => p.Clona()).ToList(),
                 Touchdown = _ultimoTouchdown,
                 IasMassimaVolo = _iasMassimaVolo,
                 PrimaLat = _primaPosizione?.Lat,
