@@ -145,8 +145,6 @@ public sealed class FlightDataViewModel : ViewModelBase
     public double VelocitaVerticale => _ultimiDati?.VelocitaVerticale ?? 0;
     public double Direzione => _ultimiDati?.Direzione ?? 0;
     public double Carburante => _ultimiDati?.CarburanteTotalePeso ?? 0;
-    public string EtichettaAltitudine => SessionManager.Istanza.Preferenze.EtichettaAltitudine;
-    public string EtichettaPeso => SessionManager.Istanza.Preferenze.EtichettaPeso;
 
     public bool TransponderCodiceGiaDecimale { get; set; }
     public CodificaLevaSpoiler CodificaLevaSpoiler { get; set; }

@@ -114,8 +114,6 @@ public sealed class SimConnect : IDisposable
     /// <summary>Every call made so far, oldest first.</summary>
     public List<ChiamataSimConnect> Chiamate { get; } = [];
 
-    public bool Rilasciato { get; private set; }
-
     /// <summary>Nothing is queued without a simulator, so there is nothing to dispatch.</summary>
     public void ReceiveMessage() => Registra(nameof(ReceiveMessage));
 
@@ -151,11 +149,7 @@ public sealed class SimConnect : IDisposable
     public void SetClientData(Enum ClientDataID, Enum DefineID, SIMCONNECT_CLIENT_DATA_SET_FLAG Flags, uint dwReserved, object pDataSet)
         => Registra(nameof(SetClientData), ClientDataID, DefineID, Flags, dwReserved, pDataSet);
 
-    public void Dispose()
-    {
-        Registra(nameof(Dispose));
-        Rilasciato = true;
-    }
+    public void Dispose() => Registra(nameof(Dispose));
 
     private void Registra(string metodo, params object?[] argomenti)
     {
