@@ -1046,6 +1046,8 @@ public partial class MainWindow : Window
         _viewModel.ReimpostaVolo();
         _recorderService.Reimposta();
         _flightStateManager.Reimposta();
+        // The OOOI reset raises no PhaseChanged, so the recorder's phase is cleared here.
+        _recorderService.FaseOOOI = null;
         _vistaLiveMap.Reimposta();
         _monitorAtc.Reimposta();
         _promemoriaStato.Reimposta();

@@ -30,6 +30,11 @@ public sealed class PirepPayload
     [JsonPropertyName("telemetry")] public List<TelemetrySample> Telemetry { get; init; } = new();
     [JsonPropertyName("events")] public List<FlightEvent> Events { get; init; } = new();
     [JsonPropertyName("approach_gates")] public List<ApproachGate> CancelliAvvicinamento { get; init; } = new();
+    [JsonPropertyName("landing_profiles")] public List<ApproachProfile> ProfiliAvvicinamento { get; init; } = new();
+    /// <summary>The CG at take-off and its two limits, as the recorder keeps them across a resume.</summary>
+    [JsonPropertyName("cg")] public double? CentroGravita { get; init; }
+    [JsonPropertyName("cg_fwd_limit")] public double? LimiteCgAnteriore { get; init; }
+    [JsonPropertyName("cg_aft_limit")] public double? LimiteCgPosteriore { get; init; }
     [JsonPropertyName("flight_log")] public List<string> FlightLog { get; init; } = new();
     [JsonPropertyName("note")] public string? Note { get; init; }
 }

@@ -17,7 +17,7 @@ public sealed class ServizioMessaggiCompagnia
     private readonly ConfigurazioneRelayLocale _relay;
     private readonly PonteWasmMobiFlight _ponteWasm = new();
     private readonly PontePmdg _pontePmdg = new();
-    private IIniettoreCabina _iniettore = new IniettoreNonSupportato(string.Empty);
+    private IIniettoreCabina? _iniettore;
     private CancellationTokenSource? _controllo;
     private string? _cursore;
 
@@ -41,6 +41,7 @@ public sealed class ServizioMessaggiCompagnia
     {
         _ponteWasm.Scollega();
         _pontePmdg.Scollega();
+        _iniettore = null;
     }
 
     /// <summary>The aircraft's title picks the injector; a PMDG one also maps its control area.</summary>
@@ -79,16 +80,20 @@ public sealed class ServizioMessaggiCompagnia
         _controllo = null;
     }
 
-    /// <summary>One round: the messages after the cursor, each injected, logged and acknowledged.</summary>
+    /// <summary>
+    /// One round: the messages after the cursor, each injected, logged and acknowledged. Until the
+    /// aircraft is known no round runs, so a waiting message is neither acknowledged nor passed.
+    /// </summary>
     public async Task ControllaAsync(CancellationToken token)
     {
+        if (_iniettore is not { } iniettore) return;
         var (esito, risposta) = await _api.GetMessaggiCompagniaAsync(_cursore, token);
         if (esito != EsitoRichiesta.Riuscito || risposta is null) return;
 
         var conferma = new ConfermaMessaggiCompagnia();
         foreach (var messaggio in risposta.Messaggi)
         {
-            var risultato = await _iniettore.IniettaAsync(messaggio, token);
+            var risultato = await iniettore.IniettaAsync(messaggio, token);
             Diagnostica?.Invoke($"[Company] {TestoAcars.NormalizzaMittente(messaggio.Mittente)}: {messaggio.Testo} - {risultato.Descrizione}");
             conferma.Letti.Add(messaggio.Id);
             if (risultato.Esito == EsitoIniezione.Riuscita) conferma.Consegnati.Add(messaggio.Id);

@@ -459,6 +459,7 @@ public sealed class FlightDataViewModel : ViewModelBase
     private PirepPayload CostruisciPirep(FlightStateManager oooi, FlightDataRecorderService recorder)
     {
         var preferenze = SessionManager.Istanza.Preferenze;
+        var (cg, cgAnteriore, cgPosteriore) = recorder.CentroGravitaAlDecollo;
         return new PirepPayload
         {
             IdSessione = IdSessioneVolo,
@@ -486,6 +487,10 @@ public sealed class FlightDataViewModel : ViewModelBase
             Telemetry = recorder.TelemetryLog.ToList(),
             Events = recorder.EventLog.ToList(),
             CancelliAvvicinamento = recorder.CancelliAvvicinamento.ToList(),
+            ProfiliAvvicinamento = recorder.ProfiliAvvicinamento.ToList(),
+            CentroGravita = cg,
+            LimiteCgAnteriore = cgAnteriore,
+            LimiteCgPosteriore = cgPosteriore,
             FlightLog = RigheLog()
         };
     }
@@ -531,6 +536,8 @@ public sealed class FlightDataViewModel : ViewModelBase
         PulsantePirepAbilitato = volo.PulsantePirepAbilitato;
         LogVolo.Clear();
         foreach (var riga in volo.Diario) LogVolo.Add(riga);
+        EventiVolo.Clear();
+        foreach (var evento in ripresa.ScatolaNera.Eventi) EventiVolo.Add(evento);
         if (volo.PianoVolo is not { } piano) return;
         _chiavePiano = ChiavePiano(piano);
         PianoVolo = piano;

@@ -28,7 +28,9 @@ public sealed class ArchivioTests
         _recorder.ApplicaRipristino(new StatoScatolaNeraRipristinabile
         {
             Touchdown = new TouchdownReport { TimestampUtc = uscita.AddMinutes(70), LandingRateFpm = -240 },
-            Eventi = [new FlightEvent { TimestampUtc = uscita, TipoEvento = TipoEventoVolo.LuceBeacon, Valore = "ON" }]
+            Eventi = [new FlightEvent { TimestampUtc = uscita, TipoEvento = TipoEventoVolo.LuceBeacon, Valore = "ON" }],
+            Profili = [new ApproachProfile { Indice = 1, InizioUtc = uscita.AddMinutes(66), FineUtc = uscita.AddMinutes(70), Esito = "landing" }],
+            CentroGravita = 27.5, LimiteCgAnteriore = 18, LimiteCgPosteriore = 38
         });
         _vm.AggiungiRigaLog("[OOOI] On -> In", uscita.AddMinutes(78));
     }
@@ -88,6 +90,7 @@ public sealed class ArchivioTests
         Assert.False(_vm.PulsantePirepAbilitato);
         var ricevuto = Supporto.Backend.Pirep[_vm.IdSessioneVolo];
         Assert.Equal(("A320", 1800.0), ((string?)ricevuto["aircraft_type"], (double)ricevuto["fuel_used"]!));
+        Assert.Equal(("landing", 27.5, 38.0), ((string?)ricevuto["landing_profiles"]![0]!["outcome"], (double)ricevuto["cg"]!, (double)ricevuto["cg_aft_limit"]!));
         var volo = Elencato();
         Assert.Equal(("before_send", true), (volo.Archivio!.Momento, volo.InviatoUtc is not null));
         File.Delete(volo.Percorso);
@@ -120,5 +123,6 @@ public sealed class ArchivioTests
         Assert.Equal(_oooi.BlockOutUtc, oooi.BlockOutUtc);
         Assert.Equal(-240, recorder.UltimoTouchdown!.LandingRateFpm);
         Assert.Equal(_vm.LogVolo.Select(r => r.Testo), vm.LogVolo.Select(r => r.Testo));
+        Assert.Equal(_recorder.EventLog.Select(e => e.TipoEvento), vm.EventiVolo.Select(e => e.TipoEvento));
     }
 }

@@ -7,12 +7,11 @@ namespace Quasavia.Tests;
 [Collection("Sessione")]
 public sealed class MessaggiCompagniaTests
 {
-    private static ServizioMessaggiCompagnia Servizio(SimConnect sim, string titolo, List<string> righe)
+    private static ServizioMessaggiCompagnia Servizio(SimConnect sim, List<string> righe)
     {
         var servizio = new ServizioMessaggiCompagnia(new AcarsApiClient(), null);
         servizio.Diagnostica += righe.Add;
         servizio.CollegaSimConnect(sim);
-        servizio.AggiornaVelivolo(titolo);
         return servizio;
     }
 
@@ -26,14 +25,18 @@ public sealed class MessaggiCompagniaTests
         await Supporto.AccediAsync(new AcarsApiClient(), "lbianchi", "decollo");
         var righe = new List<string>();
 
-        var senzaDatalink = new SimConnect("QuasaVia", 0, 0x0402, null, 0);
-        await Servizio(senzaDatalink, "Cessna 172 Skyhawk", righe).ControllaAsync(CancellationToken.None);
+        var senzaDatalink = Servizio(new SimConnect("QuasaVia", 0, 0x0402, null, 0), righe);
+        senzaDatalink.AggiornaVelivolo("Cessna 172 Skyhawk");
+        await senzaDatalink.ControllaAsync(CancellationToken.None);
         Assert.Contains(righe, r => r.Contains("Crew change at LIRF") && r.Contains("solo nel client"));
         Assert.False(Supporto.Backend.Consegnati.ContainsKey("m3"));
         Assert.True(Supporto.Backend.Letti.ContainsKey("m3"));
 
         var sim = new SimConnect("QuasaVia", 0, 0x0402, null, 0);
-        var servizio = Servizio(sim, "FenixA320 Quasavia livery", righe);
+        var servizio = Servizio(sim, righe);
+        // Connected but the aircraft not yet identified: the waiting messages stay waiting.
+        await servizio.ControllaAsync(CancellationToken.None);
+        servizio.AggiornaVelivolo("FenixA320 Quasavia livery");
         Assert.Equal(["MF.Clients.Add.Quasavia"], ComandiInviati(sim));
         servizio.GestisciDatiClient(new SIMCONNECT_RECV_CLIENT_DATA
         {
