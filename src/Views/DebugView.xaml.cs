@@ -34,7 +34,7 @@ public partial class DebugView : UserControl
             var radice = documento.RootElement.TryGetProperty("pirep", out var interno) ? interno : documento.RootElement;
             pirep = radice.Deserialize<PirepPayload>();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
             TestoEsitoImport.Text = "Unable to read the file: " + ex.Message;
             return;

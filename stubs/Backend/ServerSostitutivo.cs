@@ -3,7 +3,8 @@
 // answers from the data file dati.json (pilots, plans, rules, branding, home, messages) and keeps
 // what it receives (live positions, PIREPs, acknowledgements) in memory, with the checks the real
 // one makes: 401 for a wrong password or a missing token, 404 with no plan, "unchanged" for a
-// version that is current, and WordPress-style errors for a PIREP it refuses.
+// version that is current, and WordPress-style errors for a PIREP it refuses. The installer that
+// /client-version names is the placeholder QuasaviaSetup.cmd beside it, which installs nothing.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -130,6 +131,8 @@ public static class ServerSostitutivo
                 ["installer_url"] = $"{r.Scheme}://{r.Host}{client["installer_url"]}"
             });
         });
+        var installatore = (string)dati["client"]!["installer_url"]!;
+        app.MapGet(installatore, () => Results.File(Path.Combine(AppContext.BaseDirectory, Path.GetFileName(installatore)), "application/octet-stream"));
 
         return app;
     }

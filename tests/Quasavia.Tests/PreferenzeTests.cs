@@ -68,7 +68,9 @@ public sealed class PreferenzeTests
         {
             var info = await GestoreAggiornamenti.VerificaAsync();
             Assert.Equal("9.1.0", GestoreAggiornamenti.VersioneLeggibile(info!));
-            Assert.EndsWith("/downloads/QuasaviaSetup.exe", info!.UrlInstallatore);
+            // The window downloads what the answer names and starts it.
+            using var http = new HttpClient();
+            Assert.StartsWith("@echo off", System.Text.Encoding.ASCII.GetString(await http.GetByteArrayAsync(info!.UrlInstallatore)));
         }
         finally
         {
