@@ -336,7 +336,7 @@ public sealed class AcarsApiClient
                 ? dettaglio
                 : $"{dettaglio} - Fields: {campi}";
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return messaggioGenerico;
         }

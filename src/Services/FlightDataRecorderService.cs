@@ -1174,6 +1174,9 @@ public sealed class FlightDataRecorderService
             return;
         if (_regolaggioRegistrato is null)
             _regolaggioRegistrato = regolaggio;
+        // Back on the recorded setting before the confirmation: the pending change is dropped.
+        else if (Math.Abs(regolaggio - _regolaggioRegistrato.Value) <= VariazioneMinimaRegolaggioMb)
+            _regolaggioInAttesa = null;
         else if (Math.Abs(regolaggio - _regolaggioRegistrato.Value) > VariazioneMinimaRegolaggioMb
                  && (_regolaggioInAttesa is null || Math.Abs(regolaggio - _regolaggioInAttesa.Value) > VariazioneMinimaRegolaggioMb))
         {

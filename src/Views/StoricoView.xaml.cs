@@ -108,7 +108,7 @@ public partial class StoricoView : UserControl
             $"{p?.Telemetry.Count ?? 0} telemetry samples",
             $"{p?.Events.Count ?? 0} events",
             $"{p?.CancelliAvvicinamento.Count ?? 0} approach gates",
-            $"{volo.Archivio?.LogVolo.Count ?? p?.FlightLog.Count ?? 0} log lines");
+            $"{(volo.Archivio?.LogVolo.Count > 0 ? volo.Archivio.LogVolo.Count : p?.FlightLog.Count ?? 0)} log lines");
         TestoNota.Text = string.IsNullOrWhiteSpace(p?.Note) ? "(none)" : p!.Note;
         TestoIdSessione.Text = string.IsNullOrWhiteSpace(volo.IdSessione) ? "(none)" : volo.IdSessione;
         // The archive log is preferred only when it has lines. An empty archive log falls back to

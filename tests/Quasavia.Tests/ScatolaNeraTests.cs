@@ -75,6 +75,29 @@ public sealed class ScatolaNeraTests
         Assert.InRange(Convert.ToDouble(evento.Dati!["duration_s"]), 1.2, 5);
     }
 
+    /// <summary>
+    /// A setting becomes an event after 3 s unchanged: turned to 1003 and back within that time
+    /// it logs nothing, and a later change to 995 is logged against the recorded 1013.
+    /// </summary>
+    [Fact]
+    public async Task LAltimetroRiportatoSulRegolaggioPrimaDellaConfermaNonDaEvento()
+    {
+        foreach (var regolaggio in new[] { 1013.0, 1003.0, 1013.0 })
+        {
+            _recorder.AggiornaConduzione(new DatiConduzione { RegolaggioAltimetrico = regolaggio });
+            Pacchetto(aTerra: false, gs: 250, vs: 0, carburante: 4000);
+        }
+        await Task.Delay(TimeSpan.FromMilliseconds(3100));
+        Pacchetto(aTerra: false, gs: 250, vs: 0, carburante: 4000);
+        _recorder.AggiornaConduzione(new DatiConduzione { RegolaggioAltimetrico = 995 });
+        Pacchetto(aTerra: false, gs: 250, vs: 0, carburante: 4000);
+        await Task.Delay(TimeSpan.FromMilliseconds(3100));
+        Pacchetto(aTerra: false, gs: 250, vs: 0, carburante: 4000);
+
+        var evento = Assert.Single(_recorder.EventLog, e => e.TipoEvento == TipoEventoVolo.RegolaggioAltimetrico);
+        Assert.Equal("995", evento.Valore);
+    }
+
     [Fact]
     public void IlPuntoDiRipresaRestituisceLoStessoStato()
     {

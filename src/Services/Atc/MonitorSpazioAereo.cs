@@ -50,9 +50,11 @@ public sealed class MonitorSpazioAereo
     private double? _rottaGradi;
     /// <summary>
     /// This is the altitude seen at the previous one-minute check, so the difference between two
-    /// checks is a real descent per minute.
+    /// checks is a real descent per minute. A baseline older than one and a half intervals (checks
+    /// skipped meanwhile) counts as no baseline.
     /// </summary>
     private double? _quotaControlloPrecedente;
+    private DateTime _istanteControlloPrecedente;
     // Stato d'avviso.
     private readonly HashSet<string> _giaSegnalati = new(StringComparer.OrdinalIgnoreCase);
     private bool _vatspyMancanteSegnalato;
@@ -135,13 +137,15 @@ public sealed class MonitorSpazioAereo
         try
         {
             var quotaCorrente = _quotaFt;
-            // After the first check, descent is judged by the altitude lost since the previous
-            // check (more than 300 ft). On the first check only the instantaneous rate is
-            // available, and it must be below -300 fpm.
+            // After a check one interval ago, descent is judged by the altitude lost since that
+            // check (more than 300 ft). On the first check, or after skipped ones, only the
+            // instantaneous rate is available, and it must be below -300 fpm.
             var discesaConcreta = _quotaControlloPrecedente is { } prima
+                                  && DateTime.UtcNow - _istanteControlloPrecedente < _timer.Interval * 1.5
                 ? prima - quotaCorrente > DiscesaMinimaAlMinutoFt
                 : _rateoFpm < -RateoMinimoFpm;
             _quotaControlloPrecedente = quotaCorrente;
+            _istanteControlloPrecedente = DateTime.UtcNow;
 
             bool terminali = preferenze.ModalitaTerminali switch
             {

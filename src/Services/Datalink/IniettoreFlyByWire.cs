@@ -75,7 +75,7 @@ public sealed class IniettoreFlyByWire : IniettoreLVar
             _diagnostica?.Invoke("[FBW] Local relay did not answer within the timeout, falling back to L:Vars.");
             return RisultatoIniezione.PonteAssente("SimBridge relay", "timeout");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other error, such as a refused connection, is reported as a missing bridge and
             // then falls back.
