@@ -1177,8 +1177,7 @@ public sealed class FlightDataRecorderService
         // Back on the recorded setting before the confirmation: the pending change is dropped.
         else if (Math.Abs(regolaggio - _regolaggioRegistrato.Value) <= VariazioneMinimaRegolaggioMb)
             _regolaggioInAttesa = null;
-        else if (Math.Abs(regolaggio - _regolaggioRegistrato.Value) > VariazioneMinimaRegolaggioMb
-                 && (_regolaggioInAttesa is null || Math.Abs(regolaggio - _regolaggioInAttesa.Value) > VariazioneMinimaRegolaggioMb))
+        else if (_regolaggioInAttesa is null || Math.Abs(regolaggio - _regolaggioInAttesa.Value) > VariazioneMinimaRegolaggioMb)
         {
             _regolaggioInAttesa = regolaggio;
             _istanteRegolaggioInAttesa = adesso;

@@ -104,16 +104,17 @@ public partial class StoricoView : UserControl
             ? "no landing recorded"
             : string.Join("\n", $"Rate  {Numero(p?.LandingRateFpm, "fpm")}",
                                 $"Dist  {Numero(p?.DistanzaPercorsa, "nm")}");
+        // The archive log is preferred only when it has lines. An empty archive log falls back to
+        // the report's own log.
+        var log = volo.Archivio?.LogVolo.Count > 0 ? volo.Archivio.LogVolo : p?.FlightLog;
         TestoDatiRegistrati.Text = string.Join("\n",
             $"{p?.Telemetry.Count ?? 0} telemetry samples",
             $"{p?.Events.Count ?? 0} events",
             $"{p?.CancelliAvvicinamento.Count ?? 0} approach gates",
-            $"{(volo.Archivio?.LogVolo.Count > 0 ? volo.Archivio.LogVolo.Count : p?.FlightLog.Count ?? 0)} log lines");
+            $"{log?.Count ?? 0} log lines");
         TestoNota.Text = string.IsNullOrWhiteSpace(p?.Note) ? "(none)" : p!.Note;
         TestoIdSessione.Text = string.IsNullOrWhiteSpace(volo.IdSessione) ? "(none)" : volo.IdSessione;
-        // The archive log is preferred only when it has lines. An empty archive log falls back to
-        // the report's own log.
-        ListaLog.ItemsSource = volo.Archivio?.LogVolo.Count > 0 ? volo.Archivio.LogVolo : p?.FlightLog;
+        ListaLog.ItemsSource = log;
 
         AggiornaPulsanteInvio(volo);
     }
