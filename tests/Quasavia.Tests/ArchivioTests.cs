@@ -5,7 +5,7 @@ using Quasavia.ViewModels;
 
 namespace Quasavia.Tests;
 
-/// <summary>J10, J11, J12: closing, signing, listing and sending a flight, and resuming one.</summary>
+/// <summary>Closing, signing, listing and sending a flight, and resuming one.</summary>
 [Collection("Sessione")]
 public sealed class ArchivioTests
 {

@@ -5,7 +5,7 @@ using Quasavia.Services.Scoring;
 namespace Quasavia.Tests;
 
 /// <summary>
-/// The client against the replacement backend (J2, J4, J9, J10, J16 on the wire). One collection:
+/// The client against the replacement backend, on the wire. One collection:
 /// the session is a process-wide singleton, as in the program.
 /// </summary>
 [Collection("Sessione")]
@@ -118,7 +118,7 @@ public sealed class BackendTests
         Assert.DoesNotContain(dopo!.Messaggi, m => m.Id == "m1");
     }
 
-    /// <summary>J3: home downloaded and cached, read back at the next start, not asked again when current.</summary>
+    /// <summary>Home downloaded and cached, read back at the next start, not asked again when current.</summary>
     [Fact]
     public async Task LaHomeScaricataRestaInCacheENonSiRichiedeSeAggiornata()
     {

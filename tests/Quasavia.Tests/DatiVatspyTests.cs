@@ -3,7 +3,7 @@ using Quasavia.Services.Atc;
 namespace Quasavia.Tests;
 
 /// <summary>
-/// J14: FIR boundaries read from VATSpy data and GeoJSON, and the VATSIM and IVAO feeds, as the
+/// FIR boundaries read from VATSpy data and GeoJSON, and the VATSIM and IVAO feeds, as the
 /// public services serve them (here from a handler the test fills).
 /// </summary>
 public sealed class DatiVatspyTests

@@ -5,7 +5,7 @@ using Quasavia.ViewModels;
 
 namespace Quasavia.Tests;
 
-/// <summary>J4, J8, J9, J19: the view model as MainWindow drives it, against the replacement backend.</summary>
+/// <summary>The view model as MainWindow drives it, against the replacement backend.</summary>
 [Collection("Sessione")]
 public sealed class FlightDataViewModelTests
 {
@@ -110,7 +110,7 @@ public sealed class FlightDataViewModelTests
         Assert.Single(notifiche, n => n == nameof(FlightDataViewModel.Punteggio));
     }
 
-    /// <summary>J18: the debug view's groups count their packets and the indicators take their colour state.</summary>
+    /// <summary>The debug view's groups count their packets and the indicators take their colour state.</summary>
     [Fact]
     public void IGruppiContanoIPacchettiELeSpieSiColorano()
     {

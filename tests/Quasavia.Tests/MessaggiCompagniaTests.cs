@@ -3,7 +3,7 @@ using Quasavia.Services;
 
 namespace Quasavia.Tests;
 
-/// <summary>J16: company messages through the service as MainWindow joins it to a SimConnect connection.</summary>
+/// <summary>Company messages through the service as MainWindow joins it to a SimConnect connection.</summary>
 [Collection("Sessione")]
 public sealed class MessaggiCompagniaTests
 {

@@ -3,7 +3,7 @@ using Quasavia.Services.Notifiche;
 
 namespace Quasavia.Tests;
 
-/// <summary>J15: the flight-status reminder's progress, its text and the Telegram sender's motives.</summary>
+/// <summary>The flight-status reminder's progress, its text and the Telegram sender's motives.</summary>
 public sealed class NotificheTests
 {
     /// <summary>LIRF to EGLL through a point 300 nm along the way, the aircraft at that point doing 480 kt.</summary>

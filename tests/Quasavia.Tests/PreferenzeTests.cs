@@ -3,7 +3,7 @@ using Quasavia.Services;
 
 namespace Quasavia.Tests;
 
-/// <summary>J1, J2, J13, J17: preferences, units of the session, remembered login and the update check.</summary>
+/// <summary>Preferences, units of the session, remembered login and the update check.</summary>
 [Collection("Sessione")]
 public sealed class PreferenzeTests
 {

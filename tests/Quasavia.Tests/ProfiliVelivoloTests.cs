@@ -3,7 +3,7 @@ using Quasavia.Services.AircraftProfiles;
 
 namespace Quasavia.Tests;
 
-/// <summary>J5: the aircraft profile chosen from the simulator title, and what it registers.</summary>
+/// <summary>The aircraft profile chosen from the simulator title, and what it registers.</summary>
 public sealed class ProfiliVelivoloTests
 {
     [Theory]

@@ -5,7 +5,7 @@ using Quasavia.Services;
 namespace Quasavia.Tests;
 
 /// <summary>
-/// J6 and J7: the black box and the OOOI phases fed packet by packet, as MainWindow feeds them
+/// The black box and the OOOI phases fed packet by packet, as MainWindow feeds them
 /// (core and OOOI packets to the recorder, the snapshot of both to the phase manager).
 /// </summary>
 [Collection("Sessione")]
