@@ -10,12 +10,11 @@ namespace Quasavia;
 public struct StringaClientDataWasm
 {
     /// <summary>
-    /// Keep this equal to SizeConst below. ByValTStr keeps a terminator inside the 1024 bytes, so
-    /// at most 1023 characters arrive.
+    /// ByValTStr keeps a terminator inside the 1024 bytes, so at most 1023 characters arrive.
     /// </summary>
     public const int Dimensione = 1024;
 
-    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 1024)]
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = Dimensione)]
     public string Dati;
 }
 

@@ -170,7 +170,7 @@ public partial class MainWindow : Window
     private static extern IntPtr MonitorFromWindow(IntPtr hwnd, int flag);
 
     [DllImport("user32.dll", EntryPoint = "GetMonitorInfo")]
-    private static extern bool GetMonitorInfo(IntPtr monitor, ref INFOMONITOR info);
+    private static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
 
     public MainWindow()
     {
@@ -228,8 +228,8 @@ public partial class MainWindow : Window
         _timerPunteggio.Tick += TimerPunteggio_Tick;
         _timerPuntoDiRipresa.Tick += (_, _) => SalvaPuntoDiRipresa();
 
-        _recorderService.EventoRegistrato += (FlightEvent evento) => EseguiSullaUi(() => _viewModel.AggiungiEventoRecorder(evento));
-        _recorderService.TransizioneATerraGrezza += (string messaggio) => EseguiSullaUi(() => _viewModel.AggiungiRigaLog(messaggio, DateTime.UtcNow));
+        _recorderService.EventoRegistrato += evento => EseguiSullaUi(() => _viewModel.AggiungiEventoRecorder(evento));
+        _recorderService.TransizioneATerraGrezza += messaggio => EseguiSullaUi(() => _viewModel.AggiungiRigaLog(messaggio, DateTime.UtcNow));
         // Each new flight plan redraws the route on the live map.
         _viewModel.PianoVoloAggiornato += async (_, piano) => await _vistaLiveMap.DisegnaRotta(piano.Navlog);
 
@@ -741,12 +741,12 @@ public partial class MainWindow : Window
             return;
         }
         // GetMonitorInfo requires the structure size in the first field.
-        var infoMonitor = new INFOMONITOR { Dimensione = Marshal.SizeOf<INFOMONITOR>() };
+        var infoMonitor = new MONITORINFO { Dimensione = Marshal.SizeOf<MONITORINFO>() };
         if (!GetMonitorInfo(monitor, ref infoMonitor))
         {
             return;
         }
-        var infoMinMax = Marshal.PtrToStructure<INFOMINMAX>(parametro);
+        var infoMinMax = Marshal.PtrToStructure<MINMAXINFO>(parametro);
         infoMinMax.PosizioneMassima.X = infoMonitor.AreaDiLavoro.Sinistra - infoMonitor.AreaMonitor.Sinistra;
         infoMinMax.PosizioneMassima.Y = infoMonitor.AreaDiLavoro.Alto - infoMonitor.AreaMonitor.Alto;
         infoMinMax.DimensioneMassima.X = infoMonitor.AreaDiLavoro.Destra - infoMonitor.AreaDiLavoro.Sinistra;
@@ -1983,36 +1983,35 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Layout of the native MINMAXINFO. Field order and types must stay as they are for
-    /// PtrToStructure.
+    /// Native layout: field order and types must stay as they are for PtrToStructure.
     /// </summary>
-    private struct INFOMINMAX
+    private struct MINMAXINFO
     {
-        public PUNTO Riservato;
-        public PUNTO DimensioneMassima;
-        public PUNTO PosizioneMassima;
-        public PUNTO DimensioneMinimaTrascinamento;
-        public PUNTO DimensioneMassimaTrascinamento;
+        public POINT Riservato;
+        public POINT DimensioneMassima;
+        public POINT PosizioneMassima;
+        public POINT DimensioneMinimaTrascinamento;
+        public POINT DimensioneMassimaTrascinamento;
     }
 
     /// <summary>
-    /// Layout of the native MONITORINFO. Dimensione must hold the structure size before the call.
+    /// Native layout: Dimensione must hold the structure size before the call.
     /// </summary>
-    private struct INFOMONITOR
+    private struct MONITORINFO
     {
         public int Dimensione;
-        public RETTANGOLO AreaMonitor;
-        public RETTANGOLO AreaDiLavoro;
+        public RECT AreaMonitor;
+        public RECT AreaDiLavoro;
         public int Flag;
     }
 
-    private struct PUNTO
+    private struct POINT
     {
         public int X;
         public int Y;
     }
 
-    private struct RETTANGOLO
+    private struct RECT
     {
         public int Sinistra;
         public int Alto;

@@ -71,7 +71,7 @@ public sealed class ActiveFlightPlan
         // Example: 10000 lbs to kg gives 4535.9; 4535.9 kg back to lbs gives 9999.9 after
         // rounding, so round trips may drift by a tenth.
         double fattore = unitaPreferita == UnitaPeso.Kg
-            ? 0.45359290943563974
+            ? 1 / LibbrePerChilo
             : LibbrePerChilo;
 
         if (BlockFuel.HasValue)

@@ -23,7 +23,7 @@ public static class FirmaVoli
     private static string PercorsoRegistro => Path.Combine(Cartella, "flight-ledger.json");
 
     /// <summary>True when the key could not be written: this run's signatures will not verify after a restart.</summary>
-    public static bool SaleTransitorio { get; private set; }
+    public static bool ChiaveTransitoria { get; private set; }
 
     /// <summary>HMAC-SHA256 of the text, Base64.</summary>
     public static string Firma(string contenuto) =>
@@ -61,7 +61,7 @@ public static class FirmaVoli
 
     /// <summary>
     /// Read from disk, else made and written; protected with DPAPI where Windows offers it. A key
-    /// that cannot be written still signs this run, and <see cref="SaleTransitorio"/> says so.
+    /// that cannot be written still signs this run, and <see cref="ChiaveTransitoria"/> says so.
     /// </summary>
     private static byte[] Chiave()
     {
@@ -84,7 +84,7 @@ public static class FirmaVoli
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                SaleTransitorio = true;
+                ChiaveTransitoria = true;
             }
             return _chiave;
         }

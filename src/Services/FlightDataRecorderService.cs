@@ -112,22 +112,22 @@ public sealed class FlightDataRecorderService
     private const double QuotaRichiamata = 30.0;
 
     private readonly object _lock = new();
-    private readonly FlightDataRecorderService.StatoBooleano _beacon = new(TipoEventoVolo.LuceBeacon, "Beacon Light", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _strobo = new(TipoEventoVolo.LuceStrobo, "Strobe Light", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _luceAtterraggio = new(TipoEventoVolo.LuceAtterraggio, "Landing Light", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _carrello = new(TipoEventoVolo.CarrelloManiglia, "Gear Handle", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _nav = new(TipoEventoVolo.LuceNav, "Nav Light", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _taxi = new(TipoEventoVolo.LuceTaxi, "Taxi Light", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _logo = new(TipoEventoVolo.LuceLogo, "Logo Light", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _apu = new(TipoEventoVolo.Apu, "APU", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _autopilota = new(TipoEventoVolo.Autopilota, "Autopilot", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _frenoStazionamento = new(TipoEventoVolo.FrenoStazionamento, "Parking Brake", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _cinture = new(TipoEventoVolo.Cinture, "Seatbelt Sign", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _approccio = new(TipoEventoVolo.Approccio, "ILS/APPR", "ON", "OFF");
-    private readonly FlightDataRecorderService.StatoBooleano _spoilerArmati =
+    private readonly StatoBooleano _beacon = new(TipoEventoVolo.LuceBeacon, "Beacon Light", "ON", "OFF");
+    private readonly StatoBooleano _strobo = new(TipoEventoVolo.LuceStrobo, "Strobe Light", "ON", "OFF");
+    private readonly StatoBooleano _luceAtterraggio = new(TipoEventoVolo.LuceAtterraggio, "Landing Light", "ON", "OFF");
+    private readonly StatoBooleano _carrello = new(TipoEventoVolo.CarrelloManiglia, "Gear Handle", "ON", "OFF");
+    private readonly StatoBooleano _nav = new(TipoEventoVolo.LuceNav, "Nav Light", "ON", "OFF");
+    private readonly StatoBooleano _taxi = new(TipoEventoVolo.LuceTaxi, "Taxi Light", "ON", "OFF");
+    private readonly StatoBooleano _logo = new(TipoEventoVolo.LuceLogo, "Logo Light", "ON", "OFF");
+    private readonly StatoBooleano _apu = new(TipoEventoVolo.Apu, "APU", "ON", "OFF");
+    private readonly StatoBooleano _autopilota = new(TipoEventoVolo.Autopilota, "Autopilot", "ON", "OFF");
+    private readonly StatoBooleano _frenoStazionamento = new(TipoEventoVolo.FrenoStazionamento, "Parking Brake", "ON", "OFF");
+    private readonly StatoBooleano _cinture = new(TipoEventoVolo.Cinture, "Seatbelt Sign", "ON", "OFF");
+    private readonly StatoBooleano _approccio = new(TipoEventoVolo.Approccio, "ILS/APPR", "ON", "OFF");
+    private readonly StatoBooleano _spoilerArmati =
         new(TipoEventoVolo.SpoilerArmati, "Spoilers", "ARMED", "DISARMED");
 
-    private readonly FlightDataRecorderService.StatoBooleano[] _statiBooleani;
+    private readonly StatoBooleano[] _statiBooleani;
 
     private readonly List<FlightEvent> _eventLog = new();
     private readonly List<TelemetrySample> _telemetryLog = new();
@@ -2048,7 +2048,7 @@ public sealed class FlightDataRecorderService
     /// </summary>
     private void ChiudiProfilo(string esito, DateTime adesso, DateTime? touchdownUtc)
     {
-        Quasavia.Models.ApproachProfile? profilo = _profiloCorrente;
+        ApproachProfile? profilo = _profiloCorrente;
         if (profilo is null)
             return;
 

@@ -1,4 +1,5 @@
 using System;
+using Quasavia.Models;
 
 namespace Quasavia.Services;
 
@@ -103,7 +104,7 @@ public sealed class SessionManager
     /// Un branding con unità prevale su quelle del login; un branding senza unità
     /// lascia valere quelle di login.
     /// </summary>
-    private Quasavia.Models.BrandingUnits _unitaBranding;
+    private BrandingUnits _unitaBranding;
 
     /// <summary>
     /// Istanza unica della sessione.
@@ -124,8 +125,8 @@ public sealed class SessionManager
     private SessionManager() { }
 
     public int PilotId { get; private set; }
-    public Quasavia.Models.PilotProfile ProfiloPilota { get; private set; }
-    public Quasavia.Models.DatalinkConfig Datalink { get; private set; }
+    public PilotProfile ProfiloPilota { get; private set; }
+    public DatalinkConfig Datalink { get; private set; }
 
     /// <summary>
     /// Impostazione di compagnia presa dal branding: se true il pilota può usare le
@@ -145,12 +146,12 @@ public sealed class SessionManager
             _unitaBranding?.Pressure ?? _unitaPressioneServer);
 
     /// <summary>Il pacchetto grafico del VA in vigore: i colori e il logo passano da qui.</summary>
-    public Quasavia.Models.BrandingContent Branding { get; private set; }
+    public BrandingContent Branding { get; private set; }
 
     /// <summary>
     /// Adotta un pacchetto grafico e ne raccoglie le unità.
     /// </summary>
-    public void ImpostaBranding(Quasavia.Models.BrandingContent branding)
+    public void ImpostaBranding(BrandingContent branding)
     {
         Branding = branding;
 
@@ -163,7 +164,7 @@ public sealed class SessionManager
 
     public bool AutenticatoConSuccesso { get; private set; }
 
-    public void ImpostaSessione(Quasavia.Models.LoginResponse risposta)
+    public void ImpostaSessione(LoginResponse risposta)
     {
         PilotId = risposta.PilotId;
         PilotName = risposta.PilotName;

@@ -12,7 +12,6 @@ using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfCornerRadius = System.Windows.CornerRadius;
 using WpfCursors = System.Windows.Input.Cursors;
 using WpfBorder = System.Windows.Controls.Border;
-using WpfEventArgs = System.EventArgs;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfMouseButton = System.Windows.Input.MouseButton;
 using WpfRoutedEventArgs = System.Windows.RoutedEventArgs;
@@ -540,7 +539,7 @@ public partial class ImpostazioniWindow : Window
         Close();
     }
 
-    protected override void OnClosed(WpfEventArgs e)
+    protected override void OnClosed(EventArgs e)
     {
         // This covers the close button, Annulla, Esc through IsCancel, and closing for an update;
         // only Salva sets DialogResult to true.

@@ -37,7 +37,7 @@ public partial class StoricoView : UserControl
             : $"{_voli.Count} flight(s) - {verificati} verified as yours";
         // This warning is appended to the count text, so it is shown even when the archive is
         // empty.
-        if (FirmaVoli.SaleTransitorio)
+        if (FirmaVoli.ChiaveTransitoria)
         {
             TestoConteggio.Text += " - WARNING: the signing key could not be saved to disk, "
                 + "flights archived in this session will not verify after a restart.";
@@ -191,7 +191,7 @@ public partial class StoricoView : UserControl
 
         try
         {
-            System.IO.File.WriteAllText(dialogo.FileName,
+            File.WriteAllText(dialogo.FileName,
                 JsonSerializer.Serialize(volo.Pirep, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Threading;
+using Quasavia.Services.Notifiche;
 
 namespace Quasavia.Services.Atc;
 
@@ -32,8 +33,8 @@ public sealed class MonitorSpazioAereo
     /// </summary>
     private const double QuotaVoloBassoFt = 10000.0;
 
-    private readonly System.Windows.Threading.DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(60) };
-    private readonly System.Net.Http.HttpClient _http;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private readonly HttpClient _http;
     private readonly Action<string> _log;
     private readonly Func<string> _nominativoVolo;
     private readonly Func<string> _icaoArrivo;
@@ -66,7 +67,7 @@ public sealed class MonitorSpazioAereo
         _log = log;
         _nominativoVolo = nominativoVolo;
         _icaoArrivo = icaoArrivo;
-        _http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         _http.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("QuasaVia", GestoreAggiornamenti.VersioneCorrente.ToString(3)));
         _timer.Tick += async (_, _) =>
         {
@@ -190,7 +191,7 @@ public sealed class MonitorSpazioAereo
             if (inArrivo.Count == 0)
                 return;
             var testo = ComponiMessaggio(inArrivo, preferenze.ReteAtc);
-            var esito = await Quasavia.Services.Notifiche.ServizioTelegram.InviaAsync(token, preferenze.TelegramChatId, testo);
+            var esito = await ServizioTelegram.InviaAsync(token, preferenze.TelegramChatId, testo);
             if (esito is not null)
             {
                 RegistraErroreUnaVolta("[ATC] Telegram error: " + esito); // errore persistente → una riga sola, non una ogni minuto

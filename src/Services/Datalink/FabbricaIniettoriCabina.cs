@@ -1,11 +1,12 @@
 using System;
+using Quasavia.Services.AircraftProfiles;
 
 namespace Quasavia.Services.Datalink;
 
 /// <summary>
 /// Sceglie l'iniettore giusto in base al titolo dell'aereo; per l'A350
 /// iniBuilds lo chiede a
-/// <see cref="Quasavia.Services.AircraftProfiles.RiconoscimentoVelivolo"/>.
+/// <see cref="RiconoscimentoVelivolo"/>.
 /// </summary>
 public static class FabbricaIniettoriCabina
 {
@@ -36,7 +37,7 @@ public static class FabbricaIniettoriCabina
 
         // A350 prima degli altri rami iniBuilds e del generico "inibuilds":
         // miglior match per velivolo, non per produttore.
-        if (Quasavia.Services.AircraftProfiles.RiconoscimentoVelivolo.EIniBuildsA350(title))
+        if (RiconoscimentoVelivolo.EIniBuildsA350(title))
             return new IniettoreLVar("iniBuilds A350", "inibuilds-a350", ponteWasm);
 
         // Among iniBuilds aircraft, only the A300/A310 family has a mapping key here, with a
